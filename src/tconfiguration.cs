@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.IO;
+using System.Linq;
 using System.Text;
 using Microsoft.Win32;
 using Torritix_PV_Util_Helper;
@@ -81,8 +82,6 @@ namespace LorbeTec
                 return;
             }
             
-			// The exclusion list is compared case-sensitively, unlike the name comparison above
-			// it.
 			ArrayList ignoreList = new ArrayList(_excludedConfigurations);
 			
             foreach (tEngine.tCurrentNASDUP config in currentlyInstalledConfigurations)
@@ -96,7 +95,7 @@ namespace LorbeTec
                     Logger.WriteFormat(XmlHelperMonkey.kLogFile, "The config is already isntalled on the system, version {0}", _currentlyInstalledVersion);
                     return;
                 }
-                if (ignoreList.Contains(config.Name))
+                if (ignoreList.Cast<string>().Contains(config.Name, StringComparer.OrdinalIgnoreCase))
                 {
                     Logger.Write(XmlHelperMonkey.kLogFile, "The config currently installed is found in the exclusion list of this configuration. This config can not be installed.");
                     _supported = false;
@@ -135,7 +134,7 @@ namespace LorbeTec
                 if (!File.Exists(file))
                     throw new FileNotFoundException(file);
 
-                int rc = 0;
+                int rc = -1;
                 string stdout = "";
                 try
                 {
@@ -148,8 +147,8 @@ namespace LorbeTec
                 }
                 finally
                 {
-                    // An exception leaves rc at 0, so a script that throws still counts as passed;
-                    // a nonzero exit code marks failure, but the remaining components still run.
+                    // An exception leaves rc at -1, so a script that can't be started fails the
+                    // update; a nonzero exit code marks failure, but the remaining components still run.
                     pass = pass && (rc == 0);
                 }
 

@@ -62,6 +62,19 @@ namespace Torritix_PV_Utils_NASDUP.Tests
         }
 
         [Fact]
+        public void InventoryLeavesOutConfigurationThatExcludesTheInstalledOneInOtherCase()
+        {
+            WriteConfig(Configuration("BaseA", "ALL", "a"),
+                        Configuration("BaseB", "ALL", "b").Replace("</Configuration>", "<ExcludesConfiguration name=\"BASEA\"/></Configuration>"));
+            Component("a");
+            Assert.Equal(0, Run("-execute", "-subconfig", "BaseA"));
+
+            Assert.Equal(0, Run("-inventory"));
+            Assert.Contains("componentID=\"BaseA\"", _stdout);
+            Assert.DoesNotContain("componentID=\"BaseB\"", _stdout);
+        }
+
+        [Fact]
         public void ExecuteInstallsTheOneSupportedConfiguration()
         {
             WriteConfig(Configuration("A", kBios, "a1", "a2"), Configuration("B", "PowerVault 500", "b"));
@@ -142,6 +155,20 @@ namespace Torritix_PV_Utils_NASDUP.Tests
             Assert.Equal(2, Run("-execute"));
             Assert.Equal("install a\ninstall b\n", Ran());
             Assert.Contains("<SVMExecution lang=\"en\"><SPStatus result=\"false\"><Message id=\"0\">" + String.Format(Text("ExecutionFailed"), "A") + "</Message>", _stdout);
+            Assert.Null(InstalledKey("A"));
+        }
+
+        [Fact]
+        public void ExecuteFailsWhenAnInstallScriptCannotBeStarted()
+        {
+            WriteConfig(Configuration("A", "ALL", "a", "b"));
+            Component("a");
+            Component("b");
+            Chmod("-x", Path.Combine("payload", "a", "install.bat"));
+
+            Assert.Equal(2, Run("-execute"));
+            Assert.Equal("install b\n", Ran());
+            Assert.Contains("<SPStatus result=\"false\">", _stdout);
             Assert.Null(InstalledKey("A"));
         }
 
