@@ -121,7 +121,7 @@ namespace LorbeTec
                 {
                     if (l_config.Supported)
                     {
-                        status = status && l_config.Park();
+                        status = l_config.Park() && status;
                     }
                 }
             }
@@ -188,35 +188,41 @@ namespace LorbeTec
                 return;
             }
 
-            String[] l_dupKeys = l_configKey.GetSubKeyNames();
-            if (l_dupKeys == null)
+            using (l_configKey)
             {
-                return;
-            }
+                String[] l_dupKeys = l_configKey.GetSubKeyNames();
+                if (l_dupKeys == null)
+                {
+                    return;
+                }
 
-            foreach (string l_subConfig in l_dupKeys)
-            {
-                Microsoft.Win32.RegistryKey subKey = l_configKey.OpenSubKey(l_subConfig);
-                if (subKey == null)
+                foreach (string l_subConfig in l_dupKeys)
                 {
-                    // Stops at the first subkey that cannot be opened, so any later DUPs are left
-                    // out of the current state.
-                    break;
+                    Microsoft.Win32.RegistryKey subKey = l_configKey.OpenSubKey(l_subConfig);
+                    if (subKey == null)
+                    {
+                        // Stops at the first subkey that cannot be opened, so any later DUPs are left
+                        // out of the current state.
+                        break;
+                    }
+                    tCurrentNASDUP curDUP = new tCurrentNASDUP();
+                    curDUP.Name = l_subConfig;
+                    using (subKey)
+                    {
+                        // A missing "Version" yields an empty string; a non-string value yields null.
+                        curDUP.Version = subKey.GetValue("Version", "") as string;
+                        // A missing or non-boolean "Mandatory" value reads as false; TryParse accepts
+                        // "True" or "false" in any case.
+                        if (!Boolean.TryParse(subKey.GetValue("Mandatory", "") as string, out curDUP.Mandatory))
+                        {
+                            curDUP.Mandatory = false;
+                        }
+                    }
+                    Logger.WriteFormat(XmlHelperMonkey.kLogFile, "name: {0}", curDUP.Name);
+                    Logger.WriteFormat(XmlHelperMonkey.kLogFile, "mandatory: {0}", curDUP.Mandatory.ToString());
+                    Logger.WriteFormat(XmlHelperMonkey.kLogFile, "version: {0}", curDUP.Version);
+                    currentState.Add(curDUP);
                 }
-                tCurrentNASDUP curDUP = new tCurrentNASDUP();
-                curDUP.Name = l_subConfig;
-                // A missing "Version" yields an empty string; a non-string value yields null.
-                curDUP.Version = subKey.GetValue("Version", "") as string;
-                // A missing or non-boolean "Mandatory" value reads as false; TryParse accepts
-                // "True" or "false" in any case.
-                if (!Boolean.TryParse(subKey.GetValue("Mandatory", "") as string, out curDUP.Mandatory))
-                {
-                    curDUP.Mandatory = false;
-                }
-                Logger.WriteFormat(XmlHelperMonkey.kLogFile, "name: {0}", curDUP.Name);
-                Logger.WriteFormat(XmlHelperMonkey.kLogFile, "mandatory: {0}", curDUP.Mandatory.ToString());
-                Logger.WriteFormat(XmlHelperMonkey.kLogFile, "version: {0}", curDUP.Version);
-                currentState.Add(curDUP);
             }
 
         }

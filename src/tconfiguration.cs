@@ -60,8 +60,7 @@ namespace LorbeTec
 
         /// <summary>
         /// Sets Supported from the BIOS check, then from the installed list records this package's
-        /// installed version or marks it unsupported. An earlier match by name returns before later
-        /// entries are checked against the exclusion list.
+        /// installed version or marks it unsupported when an entry is on its exclusion list.
         /// </summary>
         public void Inventory(string configToInstall, ref ArrayList currentlyInstalledConfigurations)
         {
@@ -93,7 +92,7 @@ namespace LorbeTec
                 {
                     _currentlyInstalledVersion = config.Version;
                     Logger.WriteFormat(XmlHelperMonkey.kLogFile, "The config is already isntalled on the system, version {0}", _currentlyInstalledVersion);
-                    return;
+                    continue;
                 }
                 if (ignoreList.Cast<string>().Contains(config.Name, StringComparer.OrdinalIgnoreCase))
                 {
@@ -430,13 +429,17 @@ namespace LorbeTec
             // Writes to HKLM\...\Torritix Update Package\<Name> the values Version and Mandatory.
             // Mandatory is a bool, so SetValue stores it as the string "True" or "False". Creating
             // keys under HKLM needs administrator rights, or it throws.
-            RegistryKey mainKey = Registry.LocalMachine.CreateSubKey(RegistryEntries.kRegistryRootWithoutHKLM, RegistryKeyPermissionCheck.ReadWriteSubTree);
-            if (mainKey == null)
-                return;
+            using (RegistryKey mainKey = Registry.LocalMachine.CreateSubKey(RegistryEntries.kRegistryRootWithoutHKLM, RegistryKeyPermissionCheck.ReadWriteSubTree))
+            {
+                if (mainKey == null)
+                    return;
 
-            RegistryKey thisKey = mainKey.CreateSubKey(this.Name, RegistryKeyPermissionCheck.ReadWriteSubTree);
-            thisKey.SetValue(RegistryEntries.kRegValueVersion, this.Version);
-            thisKey.SetValue(RegistryEntries.kRegValueMandatory, this.Mandatory);
+                using (RegistryKey thisKey = mainKey.CreateSubKey(this.Name, RegistryKeyPermissionCheck.ReadWriteSubTree))
+                {
+                    thisKey.SetValue(RegistryEntries.kRegValueVersion, this.Version);
+                    thisKey.SetValue(RegistryEntries.kRegValueMandatory, this.Mandatory);
+                }
+            }
         } // _setRegistry
 
         protected ArrayList SupportedPlatforms
