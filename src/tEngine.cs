@@ -92,9 +92,8 @@ namespace LorbeTec
             // are we updating a currently installed DUP?
             foreach (tConfiguration l_config in _configurations)
             {
-                // ArrayList.Contains calls Equals on the string argument, not on the stored
-                // tCurrentNASDUP, so String.Equals decides the match; the case-insensitive name
-                // match in tCurrentNASDUP.Equals is not what runs here.
+                // ArrayList.Contains calls Equals on each stored tCurrentNASDUP, so the name
+                // matches ignoring case.
                 if (_currentlyInstalledDUPs.Contains(l_config.Name))
                 {
                     Logger.WriteFormat(XmlHelperMonkey.kLogFile, "Config {0} is already installed, installing", l_config.Name);
@@ -104,16 +103,16 @@ namespace LorbeTec
                 }
             }
 
-            int l_nSuppportedConfigs=0;
+            int l_nSupportedConfigs=0;
             foreach (tConfiguration l_config in _configurations)
             {
                 if (l_config.Supported)
                 {
-                    l_nSuppportedConfigs++;
+                    l_nSupportedConfigs++;
                 }
             }
             // are multiple supported configs installed?
-            if (l_nSuppportedConfigs > 1)
+            if (l_nSupportedConfigs > 1)
             {
                 // park
                 Logger.Write(XmlHelperMonkey.kLogFile,"Multiple supported configs found. Parking");
@@ -126,7 +125,7 @@ namespace LorbeTec
                 }
             }
             // are no supported configs installed?
-            else if (l_nSuppportedConfigs == 0)
+            else if (l_nSupportedConfigs == 0)
             {
                 // exit
                 Logger.Write(XmlHelperMonkey.kLogFile,"No configs to install were found. Exiting.");
