@@ -178,7 +178,7 @@ namespace LorbeTec
             Logger.Write(XmlHelperMonkey.kLogFile, "Loading current state");
 
             // configurations
-            Microsoft.Win32.RegistryKey l_configKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Torritix\PowerVault\Appliances\NAS\Torritix Update Package\");
+            Microsoft.Win32.RegistryKey l_configKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(RegistryEntries.kRegistryRootWithoutHKLM);
             // With no product key the installed list stays empty, so Execute goes on to the
             // supported-count branch.
             if (l_configKey == null)
@@ -209,10 +209,10 @@ namespace LorbeTec
                     using (subKey)
                     {
                         // A missing "Version" yields an empty string; a non-string value yields null.
-                        curDUP.Version = subKey.GetValue("Version", "") as string;
+                        curDUP.Version = subKey.GetValue(RegistryEntries.kRegValueVersion, "") as string;
                         // A missing or non-boolean "Mandatory" value reads as false; TryParse accepts
                         // "True" or "false" in any case.
-                        if (!Boolean.TryParse(subKey.GetValue("Mandatory", "") as string, out curDUP.Mandatory))
+                        if (!Boolean.TryParse(subKey.GetValue(RegistryEntries.kRegValueMandatory, "") as string, out curDUP.Mandatory))
                         {
                             curDUP.Mandatory = false;
                         }

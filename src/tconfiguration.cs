@@ -9,7 +9,7 @@ namespace LorbeTec
 {
     /// <summary>
     /// Registry value names and key paths shared by parking and version recording. kRegistryRoot is
-    /// kHKLM followed by kRegistryRootWithoutHKLM, and the two must be kept in step.
+    /// kHKLM followed by kRegistryRootWithoutHKLM.
     /// </summary>
     public class RegistryEntries
     {
@@ -19,7 +19,7 @@ namespace LorbeTec
 
         public const string kHKLM = @"HKEY_LOCAL_MACHINE\";
         public const string kRegistryRootWithoutHKLM = "SOFTWARE\\Torritix\\PowerVault\\Appliances\\NAS\\Torritix Update Package\\";
-        public const string kRegistryRoot = "HKEY_LOCAL_MACHINE\\SOFTWARE\\Torritix\\PowerVault\\Appliances\\NAS\\Torritix Update Package\\";
+        public const string kRegistryRoot = kHKLM + kRegistryRootWithoutHKLM;
     }// RegistryEntries
 
 
