@@ -184,10 +184,7 @@ namespace LorbeTec
             else
             {
                 _executionPassed = false;
-                StringBuilder err = new StringBuilder();
-                
-                err.AppendFormat(Strings.ExecutionFailed, this._name);
-                _executionError = err.ToString();
+                _executionError = String.Format(Strings.ExecutionFailed, this._name);
                 _executionErrorID = 0;
             }
 		}
